@@ -2505,12 +2505,12 @@ namespace nsmap {
                 // bytes are copied without conversion.
                 System.Drawing.Bitmap  bmp     = Bitmap_Conv(bS);
                 // 長すぎる式の回避
-                double  X18     = Left * 48 * dpiX/96;
-                // The selection in device pixels. Cells (2, 1) to (4, 2) at 96 dpi cover x 96–240
-                // and y 48–144; at 144 dpi each bound is 1.5 times that.
-                double  Y18     = Top * 48 * dpiY/96;
-                double  X28     = X18 + (X * 48 * dpiX/96);
-                double  Y28     = Y18 + (Y * 48 * dpiY/96);
+                double  X18     = Left * 48 * Math.Round(bS.DpiX, MidpointRounding.AwayFromZero)/96;
+                // The selection in the picture's own pixels. Cells (2, 1) to (4, 2) cover x 96–240
+                // and y 48–144 of a 96 dpi capture, at any screen dpi.
+                double  Y18     = Top * 48 * Math.Round(bS.DpiY, MidpointRounding.AwayFromZero)/96;
+                double  X28     = X18 + (X * 48 * Math.Round(bS.DpiX, MidpointRounding.AwayFromZero)/96);
+                double  Y28     = Y18 + (Y * 48 * Math.Round(bS.DpiY, MidpointRounding.AwayFromZero)/96);
                 // 範囲内のピクセルを変換
                 for (int i = (int)Y18; i < (int)Y28; i++) {
                     for (int j = (int)X18; j < (int)X28; j++) {
