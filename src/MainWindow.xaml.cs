@@ -49,8 +49,8 @@ namespace nsmap {
         /// </summary>
         private int        oCount = -1;                     // 表示画像更新時のカウント
         /// <summary>
-        /// Value of oCount at the last save, or -1 if never saved. Closing asks for confirmation
-        /// while oCount is above it.
+        /// Value of oCount at the last save, or -1 if never saved or undone below it. Closing asks
+        /// for confirmation while oCount is above it.
         /// </summary>
         private int        sCount = -1;                     // 保存時のカウント
         public  string     liid = "";                       // 他アプリからわたってきた時のLiIDの控え
@@ -134,7 +134,7 @@ namespace nsmap {
                 sr.Close();
                 // 指定されたフォルダがあるかチェック
                 // なかったり、パスが不正な場合は、ドライブレターのみ設定しておく
-                if (Directory.Exists(fPath.Substring(0, fPath.Length-1)) == false) {
+                if (string.IsNullOrEmpty(fPath) || Directory.Exists(fPath.Substring(0, fPath.Length-1)) == false) {
                     // Falls back to the root of the drive holding the executable, the first three
                     // characters of the base directory such as "D:\".
                     fPath = AppDomain.CurrentDomain.BaseDirectory.Substring(0, 3);
@@ -636,7 +636,7 @@ namespace nsmap {
                     if (LB_File.SelectedIndex == -1) {
                         return;
                     }
-                    FileOpen(savePath + "\\" + TX_File.Text);
+                    FileOpen(savePath + "\\" + LB_File.SelectedItem.ToString());
                     break;
                 case "保存":
                     FileSave();
@@ -676,11 +676,18 @@ namespace nsmap {
             // 読み込みと同時に表示
             var bmp = new BitmapImage();
             var stream = File.OpenRead(savePath + "\\" + LB_File.SelectedItem.ToString());
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.StreamSource = stream;
-            bmp.EndInit();
-            stream.Close();
+            try {
+                bmp.BeginInit();
+                bmp.CacheOption = BitmapCacheOption.OnLoad;
+                bmp.StreamSource = stream;
+                bmp.EndInit();
+            } catch {
+                // A file that is not a picture is not opened.
+                MessageBox.Show(LB_File.SelectedItem.ToString() + " は読み込めません", "ファイル");
+                return;
+            } finally {
+                stream.Close();
+            }
 
             // 古いファイルなら1.5倍したサイズで読み込み
             if (FileCheck(path) == ".BMP") {
@@ -736,6 +743,10 @@ namespace nsmap {
         private void FileSave()
         {
             // 既存ファイルを削除してから、最新の画像をコピー
+            // An empty name would make the copy target the folder itself.
+            if (TX_File.Text == "") {
+                return;
+            }
             string path = savePath + "\\" + TX_File.Text;
             // An existing file of the same name is replaced.
             if (File.Exists(path))
@@ -1149,6 +1160,10 @@ namespace nsmap {
             }
             // 変更履歴を１つさかのぼって
             oCount = oCount -1;
+            // Going below the saved step leaves the canvas different from the saved file.
+            if (oCount < sCount) {
+                sCount = -1;
+            }
             // 保存されている画像名を取得
             try {
                 // Newer files stay on disk and are overwritten by the next capture, which reuses
@@ -1682,8 +1697,8 @@ namespace nsmap {
 
                 // ファイルから画像を取得
                 BitmapSource bSS = FileImage_Get();
-                // When the dialog is cancelled, the flag is cleared here because Paste_Add is not
-                // reached.
+                // When the dialog is cancelled or the file is no picture, the flag is cleared here
+                // because Paste_Add is not reached.
                 if (bSS == null) {
                     Cur_Reset();
                     dlg_Flag = 0;
@@ -2542,6 +2557,7 @@ namespace nsmap {
                     IMG0.Source = BitmapSource_Conv(bmp);
                     IMG0.Stretch = Stretch.Fill;
                 }
+                bmp.Dispose();
                 CV_Tmp.Children.Clear();
                 Delay_Disp_Capt();
 
@@ -2722,13 +2738,20 @@ namespace nsmap {
             }
             var bmp = new BitmapImage();
             var stream = File.OpenRead(openDlg.FileName);
-            bmp.BeginInit();
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.StreamSource = stream;
-            bmp.EndInit();
-            // OnLoad has already decoded the file, so the stream can be closed and the file is not
-            // kept open.
-            stream.Close();
+            try {
+                bmp.BeginInit();
+                bmp.CacheOption = BitmapCacheOption.OnLoad;
+                bmp.StreamSource = stream;
+                bmp.EndInit();
+            } catch {
+                // A file that cannot be decoded, such as a PDF, returns null like a cancel.
+                MessageBox.Show("画像を読み込めません", this.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return null;
+            } finally {
+                // OnLoad has already decoded the file, so the stream can be closed and the file is
+                // not kept open.
+                stream.Close();
+            }
             return bmp;
         }
 

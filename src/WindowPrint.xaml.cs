@@ -24,6 +24,7 @@ namespace nsmap
 
             LocalPrintServer printServer = new LocalPrintServer();
             string DefaultPrinterName = printServer.DefaultPrintQueue.Name;
+            printServer.Dispose();
             foreach (string printerName in PrinterSettings.InstalledPrinters)
             {
                 cb_Printer.Items.Add(printerName);
@@ -118,7 +119,12 @@ namespace nsmap
 
 
             //イメージの描画
+            // The image is laid out on the printable area, or it has no size and prints blank.
+            im.Measure(new Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight));
+            im.Arrange(new Rect(0, 0, dialog.PrintableAreaWidth, dialog.PrintableAreaHeight));
             dialog.PrintVisual(im, owner.Title);
+            dialog.PrintQueue.Dispose();
+            printServer.Dispose();
             // The dialog closes only after PrintVisual returns.
             Close();
         }
