@@ -82,10 +82,9 @@ namespace nsmap
             ticket.CopyCount = int.Parse(cb_Copy.SelectedItem.ToString());//部数設定
 
             //キャンバスをビットマップに描画
-            Canvas cv = new Canvas();
             // The owner's canvas is used itself, so the Clip set next stays on the main window's
             // canvas after printing.
-            cv = this.owner.CV0;
+            Canvas cv = this.owner.CV0;
 
             // The clip and bitmap are scaled from 96-DPI units to the owner's DPI, so a 960-wide
             // canvas at dpiX 144 gives a 1440-pixel bitmap; the cast truncates any fraction.
