@@ -793,7 +793,7 @@ namespace nsmap {
             List<string> FontList = new List<string>();
             foreach (FontFamily ff in System.Windows.Media.Fonts.SystemFontFamilies) {
                 foreach (var tf in ff.GetTypefaces()) {
-                    ((System.Windows.Media.Typeface)tf).TryGetGlyphTypeface(out var gt0);
+                    tf.TryGetGlyphTypeface(out var gt0);
                     // Every typeface of a family is checked, but each family name enters the list
                     // only once.
                     if (gt0 != null) {
@@ -2512,8 +2512,6 @@ namespace nsmap {
 
                 Mouse.OverrideCursor = Cursors.Wait;
 
-                Grid gdColBase = (Grid)CV_Tmp.Children[0];
-
                 // Works on the flattened picture only, not on previews.
                 BitmapSource bS = (BitmapSource)IMG0.Source;
                 // Format32bppPArgb matches the Pbgra32 layout the captures are rendered in, so the
@@ -2551,12 +2549,10 @@ namespace nsmap {
                         }
                     }
                 }
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp)) {
-                    // The recoloured bitmap replaces the picture, and the delayed capture below
-                    // stores it as an undo step.
-                    IMG0.Source = BitmapSource_Conv(bmp);
-                    IMG0.Stretch = Stretch.Fill;
-                }
+                // The recoloured bitmap replaces the picture, and the delayed capture below
+                // stores it as an undo step.
+                IMG0.Source = BitmapSource_Conv(bmp);
+                IMG0.Stretch = Stretch.Fill;
                 bmp.Dispose();
                 CV_Tmp.Children.Clear();
                 Delay_Disp_Capt();
@@ -2731,7 +2727,7 @@ namespace nsmap {
             var strFilter = "ファイル(*.png,*.jpg,*.jpeg,*.bmp,*.gif)|*.png;*.jpg;*.jpeg;*.bmp;*.gif|PDF(*.pdf)|*.pdf|PNG(*.png)|*.png|JPEG(*.jpg)|*.jpg|JPEG(*.jpeg)|*.jpeg|BITMAP(*.bmp)|*.bmp|GIF(*.gif)|*.gif|すべてのファイル(*.*)|*.*";
             var openDlg = new OpenFileDialog();
             openDlg.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-            openDlg.Filter = @strFilter;
+            openDlg.Filter = strFilter;
             // Cancel returns null, and the caller resets the selection.
             if (openDlg.ShowDialog() == false) {
                 return null;
