@@ -919,13 +919,13 @@ namespace nsmap {
             // moves only through the Shift shortcuts in Window_KeyUp.
             e.Handled = true;
         }
-        private void LV0_SelectItem_Change(int Q) {
+        private void LV0_SelectItem_Change(int step) {
             int iX = LV0.SelectedIndex;
-            iX = iX + Q;
+            iX = iX + step;
             // カーソルが一番左で左イベント
             if (iX < 0) {
-                // Going left past the start wraps to the end: 0 with Q = -1 gives Count - 1.
-                if (Q < 0) {iX = LV0.Items.Count + iX;}
+                // Going left past the start wraps to the end: 0 with step = -1 gives Count - 1.
+                if (step < 0) {iX = LV0.Items.Count + iX;}
             // カーソルが一番右で右イベント
             } else if (LV0.Items.Count - 1 < iX) {
                 // Going right past the end wraps around the same way.
@@ -936,7 +936,7 @@ namespace nsmap {
             if (49 < iX && iX < 77) {
                 // Indexes 50–76 are skipped as a block by moving 25 and, if still inside, 5 more.
                 // 45 + 5 = 50 becomes 80, and 80 - 5 = 75 becomes 45.
-                if (Q < 0) {
+                if (step < 0) {
                     iX = iX - 25;
                     if (49 < iX) {
                         iX = iX - 5;
@@ -1835,13 +1835,13 @@ namespace nsmap {
                 double Y = (Math.Abs(Y2 - Y1)) + 1;
 
                 // 始点終点の変更を反映するための枠
-                Grid gdRoad = new Grid();
-                gdRoad.Tag = tImg.Tag.ToString();
-                gdRoad.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
-                gdRoad.Width = X * 48;
-                gdRoad.Height = Y * 48;
-                gdRoad.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-                gdRoad.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+                Grid gdRail = new Grid();
+                gdRail.Tag = tImg.Tag.ToString();
+                gdRail.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
+                gdRail.Width = X * 48;
+                gdRail.Height = Y * 48;
+                gdRail.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                gdRail.VerticalAlignment = System.Windows.VerticalAlignment.Top;
                 
                 Line lB = new Line();
                 lB.X1 = ((X1 - Left) * 48) + 48 / 2;
@@ -1872,9 +1872,9 @@ namespace nsmap {
 
                 // Both lines must exist for LineRail_Move, which gives child 0 and child 1 the
                 // same points.
-                gdRoad.Children.Add(lB);
-                gdRoad.Children.Add(l);
-            CV_Tmp.Children.Add(gdRoad);
+                gdRail.Children.Add(lB);
+                gdRail.Children.Add(l);
+            CV_Tmp.Children.Add(gdRail);
             }
             catch
             {
@@ -1904,13 +1904,13 @@ namespace nsmap {
                 double Y = (Math.Abs(Y2 - Y1)) + 1;
 
                 // 始点終点の変更を反映するための枠
-                Grid gdRoad = new Grid();
-                gdRoad.Tag = tImg.Tag.ToString();
-                gdRoad.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
-                gdRoad.Width = X * 48;
-                gdRoad.Height = Y * 48;
-                gdRoad.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-                gdRoad.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+                Grid gdRail = new Grid();
+                gdRail.Tag = tImg.Tag.ToString();
+                gdRail.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
+                gdRail.Width = X * 48;
+                gdRail.Height = Y * 48;
+                gdRail.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                gdRail.VerticalAlignment = System.Windows.VerticalAlignment.Top;
                 
                 // 線の移動先。大きさは赤枠を対象にする
                 Line l1 = new Line();
@@ -1939,9 +1939,9 @@ namespace nsmap {
                 l2.StrokeEndLineCap = PenLineCap.Round;
                 
                 // The coloured line goes in first so the white dashes are drawn over it.
-                gdRoad.Children.Add(l2);
-                gdRoad.Children.Add(l1);
-            CV_Tmp.Children.Add(gdRoad);
+                gdRail.Children.Add(l2);
+                gdRail.Children.Add(l1);
+            CV_Tmp.Children.Add(gdRail);
             }
             catch
             {
@@ -1976,21 +1976,21 @@ namespace nsmap {
                 double Y = (Math.Abs(Y2 - Y1)) + 1;
 
                 // 線路の枠移動
-                Grid gdRoad = (Grid)CV_Tmp.Children[0];
+                Grid gdRail = (Grid)CV_Tmp.Children[0];
                 // Used for every rail type: child 0 and child 1 get the same points whichever line
                 // each is.
-                gdRoad.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
-                gdRoad.Width = X * 48;
-                gdRoad.Height = Y * 48;
+                gdRail.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
+                gdRail.Width = X * 48;
+                gdRail.Height = Y * 48;
 
                 // 線の移動先。大きさは赤枠を対象にする
-                Line l0 = (Line)gdRoad.Children[0];
+                Line l0 = (Line)gdRail.Children[0];
                 l0.X1 = (X1 - Left) * 48 + 48 / 2;
                 l0.Y1 = (Y1 - Top) * 48 + 48 / 2;
                 l0.X2 = (X2 - Left) * 48 + 48 / 2;
                 l0.Y2 = (Y2 - Top) * 48 + 48 / 2;
 
-                Line l1 = (Line)gdRoad.Children[1];
+                Line l1 = (Line)gdRail.Children[1];
                 l1.X1 = (X1 - Left) * 48 + 48 / 2;
                 l1.Y1 = (Y1 - Top) * 48 + 48 / 2;
                 l1.X2 = (X2 - Left) * 48 + 48 / 2;
@@ -2279,11 +2279,11 @@ namespace nsmap {
             int X = (int)(cur2.X - cur1.X);
             int Y = (int)(cur2.Y - cur1.Y);
 
-            double rad = 0;
+            double angle = 0;
             if (X != 0) {
                 // Angle from the horizontal in degrees, 0 to 90. It is not computed for vertical
                 // moves, which have their own cases.
-                rad = Math.Atan2(Math.Abs(Y), Math.Abs(X)) * 180 / Math.PI;
+                angle = Math.Atan2(Math.Abs(Y), Math.Abs(X)) * 180 / Math.PI;
             }
             
             double degree = 0;
@@ -2293,13 +2293,13 @@ namespace nsmap {
             }
             // 左
             if (X < 0 && Y < 0) {
-                degree = 270 + rad;
+                degree = 270 + angle;
             }
             if (X < 0 && Y == 0) {
                 degree = 270 + 0;
             }
             if (X < 0 && 0 < Y) {
-                degree = 270 - rad;
+                degree = 270 - angle;
             }
             // 下
             if (X == 0 && 0 < Y) {
@@ -2307,13 +2307,13 @@ namespace nsmap {
             }
             // 右
             if (0 < X && 0 < Y) {
-                degree = 90 + rad;
+                degree = 90 + angle;
             }
             if (0 < X && Y == 0) {
                 degree = 90 + 0;
             }
             if (0 < X && Y < 0) {
-                degree = 90 - rad;
+                degree = 90 - angle;
             }
             return degree;
         }
@@ -2396,22 +2396,22 @@ namespace nsmap {
             }
             try {
                 // 選択範囲のサイズを取得
-                Grid gdRoad = (Grid)CV_Tmp.Children[0];
+                Grid gdSelection = (Grid)CV_Tmp.Children[0];
 
                 // 決定後の枠を消しておく
-                gdRoad.Background = new SolidColorBrush(Colors.Transparent);
+                gdSelection.Background = new SolidColorBrush(Colors.Transparent);
 
                 // Rotation needs a square or an even × even selection. The rotated footprint is
                 // centred on the same point, which falls on grid lines only when both counts are
                 // even. 4 × 2 and 3 × 3 pass; 3 × 2 is refused.
                 if (opFlag == 6) {
-                    double  w1 = Math.Floor(gdRoad.Width / 48 / 2) * 2 * 48;
-                    double  h1 = Math.Floor(gdRoad.Height / 48 / 2) * 2 * 48;
+                    double  w1 = Math.Floor(gdSelection.Width / 48 / 2) * 2 * 48;
+                    double  h1 = Math.Floor(gdSelection.Height / 48 / 2) * 2 * 48;
 
                     int     ch = 0;
-                    if (gdRoad.Width != w1 || gdRoad.Height != h1) {
+                    if (gdSelection.Width != w1 || gdSelection.Height != h1) {
                         ch = 1;
-                        if (gdRoad.Width == gdRoad.Height) {
+                        if (gdSelection.Width == gdSelection.Height) {
                             ch = 0;
                         }
                     }
@@ -2429,41 +2429,41 @@ namespace nsmap {
                 img.Source = IMG0.Source;
                 img.Width = IMG0.Width;
                 img.Height = IMG0.Height;
-                img.Margin = new Thickness(-gdRoad.Margin.Left, -gdRoad.Margin.Top, 0, 0);
+                img.Margin = new Thickness(-gdSelection.Margin.Left, -gdSelection.Margin.Top, 0, 0);
                 
                 // 画像専用のサイズの組み立て。編集後を選択サイズに納まる様にする
-                Canvas gdRoadE = new Canvas();
-                gdRoadE.Width  = gdRoad.Width;
-                gdRoadE.Height = gdRoad.Height;
-                gdRoadE.HorizontalAlignment = HorizontalAlignment.Left;
-                gdRoadE.VerticalAlignment = VerticalAlignment.Top;
-                gdRoadE.Children.Add(img);
-                gdRoadE.Clip = new RectangleGeometry() { Rect = new Rect(0, 0, gdRoad.Width, gdRoad.Height) };
-                gdRoadE.Margin = new Thickness(gdRoad.Margin.Left, gdRoad.Margin.Top, 0, 0);
+                Canvas gdEdit = new Canvas();
+                gdEdit.Width  = gdSelection.Width;
+                gdEdit.Height = gdSelection.Height;
+                gdEdit.HorizontalAlignment = HorizontalAlignment.Left;
+                gdEdit.VerticalAlignment = VerticalAlignment.Top;
+                gdEdit.Children.Add(img);
+                gdEdit.Clip = new RectangleGeometry() { Rect = new Rect(0, 0, gdSelection.Width, gdSelection.Height) };
+                gdEdit.Margin = new Thickness(gdSelection.Margin.Left, gdSelection.Margin.Top, 0, 0);
 
                 // Transforms are about the selection's centre, so the result stays on the same
                 // cells.
-                gdRoadE.RenderTransformOrigin = new Point(0.5, 0.5); 
+                gdEdit.RenderTransformOrigin = new Point(0.5, 0.5); 
                 TransformGroup myTransformGroup = new TransformGroup();
 
                 switch (opFlag) {
                     case 4:
                         // 左右
                         myTransformGroup.Children.Add(new ScaleTransform(-1,  1));
-                        gdRoadE.RenderTransform = myTransformGroup; 
-                        CV_Tmp.Children.Add(gdRoadE);
+                        gdEdit.RenderTransform = myTransformGroup; 
+                        CV_Tmp.Children.Add(gdEdit);
                         break;
                     case 5:
                         // 上下
                         myTransformGroup.Children.Add(new ScaleTransform( 1, -1));
-                        gdRoadE.RenderTransform = myTransformGroup; 
-                        CV_Tmp.Children.Add(gdRoadE);
+                        gdEdit.RenderTransform = myTransformGroup; 
+                        CV_Tmp.Children.Add(gdEdit);
                         break;
                     case 6:
                         // 90度回転
                         myTransformGroup.Children.Add(new RotateTransform(90)); 
-                        gdRoadE.RenderTransform = myTransformGroup;
-                        CV_Tmp.Children.Add(gdRoadE);
+                        gdEdit.RenderTransform = myTransformGroup;
+                        CV_Tmp.Children.Add(gdEdit);
                         break;
                 }
                 // The transformed copy is flattened into the picture by the delayed capture.
@@ -2490,7 +2490,7 @@ namespace nsmap {
             Panel_Change(0);
         }
         // 指定範囲の色変換
-        private async void ColorTone_Change(string Flag, double X1, double Y1, double X2, double Y2) {
+        private async void ColorTone_Change(string channel, double X1, double Y1, double X2, double Y2) {
             // 選択範囲が無ければ何もしない
             if (CV_Tmp.Children.Count < 1) {
                 return;
@@ -2533,7 +2533,7 @@ namespace nsmap {
                         int B = pixelColor.B;
                         // One channel is set to full and the others kept: (40, 80, 120) becomes
                         // (255, 80, 120) for 赤系.
-                        switch (Flag) {
+                        switch (channel) {
                             case "赤系":
                                 R = 255;
                                 break;
@@ -2713,8 +2713,8 @@ namespace nsmap {
                 // (3, 2) at 144 dpi give the rectangle 72, 72, 216, 144.
                 RenderTargetBitmap rtb = new RenderTargetBitmap((int)(CV0.Width * dpiX / 96), (int)(CV0.Height * dpiY / 96), dpiX, dpiY, PixelFormats.Pbgra32);
                 rtb.Render(CV0);
-                Int32Rect TARGET_SIZE = new Int32Rect((int)(Left * 48 * dpiX / 96), (int)(Top * 48 * dpiY / 96), (int)(X * 48 * dpiX / 96), (int)(Y * 48 * dpiY / 96));
-                Clipboard.SetImage(new CroppedBitmap(rtb, TARGET_SIZE));
+                Int32Rect targetRect = new Int32Rect((int)(Left * 48 * dpiX / 96), (int)(Top * 48 * dpiY / 96), (int)(X * 48 * dpiX / 96), (int)(Y * 48 * dpiY / 96));
+                Clipboard.SetImage(new CroppedBitmap(rtb, targetRect));
                 LV0.SelectedIndex = 31; // コピー後は選択アイコンを切り替える
             } catch {
                 CV_Tmp.Children.Clear();
@@ -2962,20 +2962,20 @@ namespace nsmap {
                 double X = (Math.Abs(X2 - X1)) + 1;
                 double Y = (Math.Abs(Y2 - Y1)) + 1;
                
-                Grid gdColBase = new Grid();
-                gdColBase.Tag = tImg.Tag.ToString();
-                gdColBase.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
-                gdColBase.Width = X * 48;
-                gdColBase.Height = Y * 48;
-                gdColBase.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-                gdColBase.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+                Grid gdSelection = new Grid();
+                gdSelection.Tag = tImg.Tag.ToString();
+                gdSelection.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
+                gdSelection.Width = X * 48;
+                gdSelection.Height = Y * 48;
+                gdSelection.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                gdSelection.VerticalAlignment = System.Windows.VerticalAlignment.Top;
                 // Red at alpha 50 marks the selection. Selection_Effect and Selection_Copy set it
                 // transparent before rendering.
-                gdColBase.Background = new SolidColorBrush(Color.FromArgb(50, 255, 0, 0));
+                gdSelection.Background = new SolidColorBrush(Color.FromArgb(50, 255, 0, 0));
                 
                 // Replaces any preview, so the frame is child 0 for the tools that read it.
                 CV_Tmp.Children.Clear();
-                CV_Tmp.Children.Add(gdColBase);
+                CV_Tmp.Children.Add(gdSelection);
            } catch {
                CV_Tmp.Children.Clear();
            }
@@ -3005,17 +3005,17 @@ namespace nsmap {
                 double X = (Math.Abs(X2 - X1)) + 1;
                 double Y = (Math.Abs(Y2 - Y1)) + 1;
 
-                Grid gdColBase = (Grid)CV_Tmp.Children[0];
-                gdColBase.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
-                gdColBase.Width = X * 48;
-                gdColBase.Height = Y * 48;
+                Grid gdSelection = (Grid)CV_Tmp.Children[0];
+                gdSelection.Margin = new Thickness(Left * 48, Top * 48, 0, 0);
+                gdSelection.Width = X * 48;
+                gdSelection.Height = Y * 48;
 
                 if (X1 == X2 && Y1 == Y2) {
                     // A single-cell selection is drawn fully transparent, so a plain click shows
                     // no tint.
-                    gdColBase.Background = new SolidColorBrush(Color.FromArgb(0 , 255, 0, 0));
+                    gdSelection.Background = new SolidColorBrush(Color.FromArgb(0 , 255, 0, 0));
                 } else {
-                    gdColBase.Background = new SolidColorBrush(Color.FromArgb(50, 255, 0, 0));
+                    gdSelection.Background = new SolidColorBrush(Color.FromArgb(50, 255, 0, 0));
                 }
 
                 TB_Unit_Set(X2 + 1, Y2 + 1, X, Y);
